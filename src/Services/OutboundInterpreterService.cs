@@ -5,6 +5,24 @@ using System.Threading.Tasks;
 namespace SpeechTranslatorHUD.Services;
 
 /// <summary>
+/// Result of one push-to-talk utterance: the Indonesian transcript, its English translation and
+/// the recorded duration.
+/// </summary>
+public readonly struct OutboundResult
+{
+    public OutboundResult(string indonesianText, string englishText, TimeSpan duration)
+    {
+        IndonesianText = indonesianText;
+        EnglishText = englishText;
+        Duration = duration;
+    }
+
+    public string IndonesianText { get; }
+    public string EnglishText { get; }
+    public TimeSpan Duration { get; }
+}
+
+/// <summary>
 /// Runs one push-to-talk recording through transcription, translation, speech synthesis and
 /// virtual-mic injection. A newer call cancels the one still in flight, so only the latest
 /// utterance gets through.
