@@ -159,7 +159,7 @@ public class AdaptiveAudioChunker
     /// Reads little-endian signed 16-bit samples and returns RMS normalized to about 0..1, so it
     /// assumes 16-bit PCM whatever BitsPerSample says.
     /// </summary>
-    private static double ComputeRms(byte[] pcm, int offset, int length)
+    internal static double ComputeRms(byte[] pcm, int offset, int length)
     {
         int sampleCount = length / 2;
         if (sampleCount == 0) return 0.0;
