@@ -65,12 +65,12 @@ public partial class MainWindow : Window
         _pipeline.OnError += ShowError;
         _pipeline.OnTrialExpired += () => OnUi(OnTrialExpired);
 
+        _mic = new PushToTalkMicrophoneService();
         _loopback = new LoopbackCaptureService(_vad, _config);
         _loopback.OnUtterance += wav => _ = _pipeline.ProcessAsync(wav);
-        _loopback.OnSpeechActivityChanged += active => _mic!.IsLoopbackAudioActive = active;
+        _loopback.OnSpeechActivityChanged += active => _mic.IsLoopbackAudioActive = active;
         _loopback.OnStatusChanged += ShowStatus;
 
-        _mic = new PushToTalkMicrophoneService();
         _virtualMic = new VirtualMicInjectorService();
         _outbound = new OutboundInterpreterService(ai, new EdgeTtsService(), _virtualMic, _history);
         _mic.OnStatusChanged += ShowStatus;
