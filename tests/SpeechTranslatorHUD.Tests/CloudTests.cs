@@ -46,6 +46,16 @@ public class CloudTests
     }
 
     [Fact]
+    public void Hallucination_filter_matches_whole_filler_phrases_and_text_without_letters()
+    {
+        Assert.True(HallucinationFilter.IsHallucination("  Terima kasih telah menonton! "));
+        Assert.True(HallucinationFilter.IsHallucination("Subtitles by the Amara.org community"));
+        Assert.True(HallucinationFilter.IsHallucination("♪ ..."));
+        Assert.False(HallucinationFilter.IsHallucination("terima kasih atas bantuannya"));
+        Assert.False(HallucinationFilter.IsHallucination(""));
+    }
+
+    [Fact]
     public async Task Provider_chain_skips_failed_and_disabled_providers_and_reports_when_all_fail()
     {
         _cloud.FailingHosts.Add("down.test");
