@@ -72,13 +72,16 @@ public partial class MainWindow : Window
         _loopback.OnStatusChanged += ShowStatus;
 
         _virtualMic = new VirtualMicInjectorService();
-        _outbound = new OutboundInterpreterService(ai, new EdgeTtsService(), _virtualMic, _history);
+        _outbound = new OutboundInterpreterService(ai, new EdgeTtsService(_config.EdgeTtsUrl), _virtualMic, _history);
         _mic.OnStatusChanged += ShowStatus;
+        _mic.OnMicVolumeLevel += level => OnUi(() => MicLevelBar.Value = level);
         _mic.OnAudioRecorded += (wav, duration) =>
         {
             if (!_trial.IsExpired) _ = _outbound.ProcessAsync(wav, duration);
         };
         _virtualMic.OnStatusChanged += ShowStatus;
+        _virtualMic.OnInjectionStarted += device => ShowStatus($"🔊 Memutar suara Inggris ke: {device}");
+        _virtualMic.OnInjectionCompleted += duration => ShowStatus($"✅ Suara Inggris selesai diputar ({duration.TotalSeconds:F1} dtk).");
         _outbound.OnStageChanged += ShowStatus;
         _outbound.OnTranslated += result => OnUi(() => ShowSubtitle($"{result.EnglishText}  ({result.IndonesianText})"));
         _outbound.OnError += ShowError;
@@ -130,8 +133,7 @@ public partial class MainWindow : Window
 
         if (_talking && (!_running || _mode == TranslationHudMode.SubtitlesOnly))
         {
-            _talking = false;
-            _mic.StopTalk();
+            EndTalk();
         }
 
         ListenButton.Content = _running ? "⏹ Berhenti" : "▶ Mulai";
@@ -157,11 +159,18 @@ public partial class MainWindow : Window
         }
         else if (!down && _talking)
         {
-            _talking = false;
-            _mic.StopTalk();
+            EndTalk();
         }
 
         UpdateTracking();
+    }
+
+    /// <summary>Ends the take; the level bar is reset after any level update still queued.</summary>
+    private void EndTalk()
+    {
+        _talking = false;
+        _mic.StopTalk();
+        OnUi(() => MicLevelBar.Value = 0);
     }
 
     private void OnTrialExpired()

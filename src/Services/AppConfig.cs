@@ -16,6 +16,7 @@ public sealed class AppConfig
     public bool DeveloperMode { get; init; } = false;
     public string CloudCollectorUrl { get; init; } = string.Empty;
     public string RegisterUrl { get; init; } = DefaultRegisterUrl;
+    public string EdgeTtsUrl { get; init; } = string.Empty;
 
     // VAD Parameters
     public string VadMode { get; init; } = "auto";
@@ -44,6 +45,7 @@ public sealed class AppConfig
         var developerMode = false;
         var collectorUrl = string.Empty;
         var registerUrl = DefaultRegisterUrl;
+        var edgeTtsUrl = string.Empty;
 
         var vadMode = "auto";
         var vadSpeechThreshold = 0.5;
@@ -73,6 +75,7 @@ public sealed class AppConfig
                     if (el.TryGetProperty("DeveloperMode", out var v7)) developerMode = v7.GetBoolean();
                     if (el.TryGetProperty("CloudCollectorUrl", out var v8)) collectorUrl = v8.GetString() ?? string.Empty;
                     if (el.TryGetProperty("RegisterUrl", out var v9) && !string.IsNullOrWhiteSpace(v9.GetString())) registerUrl = v9.GetString()!;
+                    if (el.TryGetProperty("EdgeTtsUrl", out var v10)) edgeTtsUrl = v10.GetString() ?? string.Empty;
 
                     if (el.TryGetProperty("VadMode", out var v20) && !string.IsNullOrWhiteSpace(v20.GetString())) vadMode = v20.GetString()!;
                     if (el.TryGetProperty("VadSpeechThreshold", out var v21) && v21.TryGetDouble(out var d1)) vadSpeechThreshold = d1;
@@ -146,6 +149,7 @@ public sealed class AppConfig
             DeveloperMode = developerMode,
             CloudCollectorUrl = collectorUrl,
             RegisterUrl = registerUrl,
+            EdgeTtsUrl = edgeTtsUrl,
             VadMode = vadMode,
             VadSpeechThreshold = vadSpeechThreshold,
             RmsThreshold = rmsThreshold,

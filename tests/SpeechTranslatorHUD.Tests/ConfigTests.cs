@@ -16,12 +16,13 @@ public class ConfigTests
     public void Settings_file_providers_inherit_the_nmt_model_and_blank_names_are_dropped()
     {
         AppConfig config = LoadJson("""
-            { "NmtModel": "m1", "TargetLanguage": "English",
+            { "NmtModel": "m1", "TargetLanguage": "English", "EdgeTtsUrl": "ws://tts.test/v1?T=1",
               "NmtProviders": [ { "name": "glm", "baseUrl": "https://glm.test/v1", "Enabled": false },
                                 { "Name": "google-web" }, { "name": " " } ] }
             """);
 
         Assert.Equal("English", config.TargetLanguage);
+        Assert.Equal("ws://tts.test/v1?T=1", config.EdgeTtsUrl);
         Assert.Equal(["glm", "google-web"], config.NmtProviders.Select(p => p.Name));
         Assert.Equal(("m1", false), (config.NmtProviders[0].Model, config.NmtProviders[0].Enabled));
         Assert.Equal("", config.NmtProviders[1].Model);
