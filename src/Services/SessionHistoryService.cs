@@ -147,13 +147,19 @@ public class SessionHistoryService
             TranscriptItem item = itemsCopy[i];
             sb.AppendLine((i + 1).ToString());
             sb.AppendLine($"{FormatSrtTime(item.StartOffset)} --> {FormatSrtTime(item.EndOffset)}");
+            // A blank line would end the cue early, so a blank translation is not written as one:
+            // the translated-only cue shows the original text instead.
             if (translatedOnly)
             {
-                sb.AppendLine(item.TranslatedText);
+                sb.AppendLine(item.TranslatedText.Length > 0 ? item.TranslatedText : item.OriginalText);
             }
             else
             {
-                sb.AppendLine(item.TranslatedText);
+                if (item.TranslatedText.Length > 0)
+                {
+                    sb.AppendLine(item.TranslatedText);
+                }
+
                 sb.AppendLine($"({item.OriginalText})");
             }
 
