@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         _pipeline.OnError += ShowError;
         _pipeline.OnTrialExpired += () => OnUi(OnTrialExpired);
 
-        _mic = new PushToTalkMicrophoneService();
+        _mic = new PushToTalkMicrophoneService(ShowStatus);
         _loopback = new LoopbackCaptureService(_vad, _config);
         _loopback.OnUtterance += wav => _ = _pipeline.ProcessAsync(wav);
         _loopback.OnSpeechActivityChanged += active => _mic.IsLoopbackAudioActive = active;
@@ -73,7 +73,6 @@ public partial class MainWindow : Window
 
         _virtualMic = new VirtualMicInjectorService();
         _outbound = new OutboundInterpreterService(ai, new EdgeTtsService(_config.EdgeTtsUrl), _virtualMic, _history);
-        _mic.OnStatusChanged += ShowStatus;
         _mic.OnMicVolumeLevel += level => OnUi(() => MicLevelBar.Value = level);
         _mic.OnAudioRecorded += (wav, duration) =>
         {

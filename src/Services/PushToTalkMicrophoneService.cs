@@ -25,8 +25,11 @@ public class PushToTalkMicrophoneService : IDisposable
     private readonly MemoryStream _pcmBuffer = new();
     private readonly object _bufferLock = new();
 
-    public PushToTalkMicrophoneService()
+    /// <param name="onStatusChanged">Subscribed to OnStatusChanged before the microphone is
+    /// opened, so a missing or failing device is reported.</param>
+    public PushToTalkMicrophoneService(Action<string>? onStatusChanged = null)
     {
+        OnStatusChanged += onStatusChanged;
         InitializeWaveIn();
     }
 
