@@ -76,8 +76,9 @@ public static class WavCodec
             if (chunkId == "data")
             {
                 dataOffset = offset + 8;
-                // Clamped so a declared size larger than the file cannot read past the end.
-                dataLength = Math.Min(chunkSize, wav.Length - dataOffset);
+                // Read as unsigned and clamped, so a declared size larger than the file (or the
+                // all-ones "unknown length" of a streamed WAV) reads to the end and no further.
+                dataLength = (int)Math.Min((uint)chunkSize, (uint)(wav.Length - dataOffset));
                 break;
             }
 
