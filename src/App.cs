@@ -3,9 +3,6 @@ using System.Windows;
 
 namespace SpeechTranslatorHUD
 {
-    // ==========================================
-    // 0. APP ENTRY POINT
-    // ==========================================
     public partial class App : System.Windows.Application
     {
         public App()
