@@ -23,9 +23,9 @@ public readonly struct AudioChunk
 
 public class AdaptiveAudioChunker
 {
-    public int SampleRate { get; set; } = 16000;
-    public short Channels { get; set; } = 1;
-    public short BitsPerSample { get; set; } = 16;
+    public int SampleRate { get; set; } = AudioFormat.TargetSampleRate;
+    public short Channels { get; set; } = AudioFormat.TargetChannels;
+    public short BitsPerSample { get; set; } = AudioFormat.TargetBitsPerSample;
     public double MaxChunkSeconds { get; set; } = 30.0;
     public double MinChunkSeconds { get; set; } = 6.0;
     public double SilenceSearchWindowSeconds { get; set; } = 3.0;

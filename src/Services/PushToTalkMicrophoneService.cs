@@ -48,7 +48,7 @@ public class PushToTalkMicrophoneService : IDisposable
             // StopTalk.
             _waveIn = new WaveIn
             {
-                WaveFormat = new WaveFormat(16000, 16, 1), // 16kHz, 16-bit, Mono
+                WaveFormat = new WaveFormat(AudioFormat.TargetSampleRate, AudioFormat.TargetBitsPerSample, AudioFormat.TargetChannels),
                 BufferMilliseconds = 40
             };
 
@@ -144,7 +144,7 @@ public class PushToTalkMicrophoneService : IDisposable
         }
 
         // Wrap in WAV RIFF format
-        byte[] wavFile = CreateWavHeader(audioBytes, 16000, 16, 1);
+        byte[] wavFile = CreateWavHeader(audioBytes, AudioFormat.TargetSampleRate, AudioFormat.TargetBitsPerSample, AudioFormat.TargetChannels);
         
         CurrentState = PushToTalkState.Idle; // Return to idle locally before processing pipeline takes over
         OnAudioRecorded?.Invoke(wavFile, recordedDuration);

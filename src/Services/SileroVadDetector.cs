@@ -18,7 +18,7 @@ public sealed class SileroVadDetector : IVadDetector
     /// Fixed by the model contract: 16 kHz input, 512-sample frames and a (2,1,128) state; changing
     /// these breaks inference.
     /// </summary>
-    private const int SampleRate = 16000;
+    private const int SampleRate = AudioFormat.TargetSampleRate;
     private const int FrameSamples = 512;
     private const int ContextSamples = 64;
     private const int StateElements = 2 * 1 * 128;
