@@ -114,7 +114,7 @@ public class PushToTalkMicrophoneService : IDisposable
             if (!_isRecording)
             {
                 return;
-    }
+            }
 
             _isRecording = false;
             recordedDuration = DateTime.UtcNow - _recordingStartTime;
@@ -186,7 +186,6 @@ public class PushToTalkMicrophoneService : IDisposable
         int byteRate = sampleRate * channels * bitsPerSample / 8;
         short blockAlign = (short)(channels * bitsPerSample / 8);
         int chunkSize = pcmData.Length;
-        int format = 16;
         // The RIFF size counts everything after its own 8-byte field: 36 header bytes plus the
         // data.
         int totalChunkSize = 36 + chunkSize;
@@ -212,7 +211,7 @@ public class PushToTalkMicrophoneService : IDisposable
         buf[14] = 0x74; // t
         buf[15] = 0x20; // space
         // 16 is the size of the PCM fmt chunk body, not the bit depth.
-        BitConverter.GetBytes(format).CopyTo(buf, 16);
+        BitConverter.GetBytes(16).CopyTo(buf, 16);
         BitConverter.GetBytes((short)1).CopyTo(buf, 20); // PCM
         BitConverter.GetBytes(channels).CopyTo(buf, 22);
         BitConverter.GetBytes(sampleRate).CopyTo(buf, 24);
