@@ -132,10 +132,10 @@ public sealed class AppConfig
 
         // A non-blank environment variable always overrides the file; any value other than true or
         // 1 turns developer mode off.
-        var envDebug = Environment.GetEnvironmentVariable("SPEECH_TRANSLATOR_DEVELOPER_MODE");
-        if (!string.IsNullOrWhiteSpace(envDebug))
+        var envDeveloperMode = Environment.GetEnvironmentVariable("SPEECH_TRANSLATOR_DEVELOPER_MODE");
+        if (!string.IsNullOrWhiteSpace(envDeveloperMode))
         {
-            developerMode = envDebug.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) || envDebug.Trim() == "1";
+            developerMode = envDeveloperMode.Trim().Equals("true", StringComparison.OrdinalIgnoreCase) || envDeveloperMode.Trim() == "1";
         }
 
         return new AppConfig
