@@ -39,7 +39,7 @@ public class VirtualMicInjectorService : IDisposable
         try
         {
             // Cari perangkat output yang mengandung "CABLE Input" atau "VB-Audio"
-            var cableDevice = DirectSoundOut.Devices.ToList()
+            var cableDevice = DirectSoundOut.Devices
                 .FirstOrDefault(d => d.Description.Contains("CABLE Input", StringComparison.OrdinalIgnoreCase) || 
                                      d.Description.Contains("VB-Audio", StringComparison.OrdinalIgnoreCase) ||
                                      d.Description.Contains("Virtual Cable", StringComparison.OrdinalIgnoreCase));
