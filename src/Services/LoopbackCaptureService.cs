@@ -21,6 +21,8 @@ public sealed class LoopbackCaptureService : IDisposable
     private readonly List<byte> _pending = new();
     private readonly List<byte> _preRoll = new();
     private readonly List<byte> _utterance = new();
+    /// <summary>100 ms of converted audio, reused by every capture callback (all on the capture thread).</summary>
+    private readonly byte[] _readBuffer = new byte[AudioFormat.Pcm16kByteRate / 10];
     private bool _inUtterance;
     private int _trailingSilenceBytes;
 
@@ -108,11 +110,10 @@ public sealed class LoopbackCaptureService : IDisposable
     {
         if (_captured is null || _converted is null) return;
         _captured.AddSamples(e.Buffer, 0, e.BytesRecorded);
-        var buffer = new byte[AudioFormat.Pcm16kByteRate / 10];
         int read;
-        while ((read = _converted.Read(buffer, 0, buffer.Length)) > 0)
+        while ((read = _converted.Read(_readBuffer, 0, _readBuffer.Length)) > 0)
         {
-            ProcessPcm(buffer.AsSpan(0, read));
+            ProcessPcm(_readBuffer.AsSpan(0, read));
         }
     }
 
